@@ -19,6 +19,7 @@ public class DeathMatch : GameMode
 	protected override void Init()
 	{
 		base.Init();
+		scoreLimit = minScoreLimit;
 		GameObject gameObject = Object.Instantiate(DeathMatchHUDPrefab);
 		deathMatchHUD = gameObject.GetComponent<HUDScreenDeathMatch>();
 		HUDManager.instance.AddHUDScreen(deathMatchHUD);

@@ -63,6 +63,11 @@ public class GameMode : NetworkBehaviour
 	protected virtual void Init()
 	{
 		GameModeManager.currentGameMode = this;
+		// The round settings take the prefab's min values.
+		roundTime = minRoundTime;
+		roundStartDelay = minRoundStartDelay;
+		spawnDelay = minSpawnDelay;
+		numRounds = minNumRounds;
 		GameObject gameObject = Object.Instantiate(CommonHUDPrefab);
 		commonHUD = gameObject.GetComponent<HUDScreenCommon>();
 		HUDManager.instance.AddHUDScreen(commonHUD);

@@ -25,11 +25,11 @@ public class HoverEngine : MonoBehaviour
             float height = hoverHeight - currentHeight;
             float hoverForceApplied = stableHoverForce;
 
-            if (hit.distance < hoverHeight + hoverHeightBounce)
+            if (hit.distance < hoverHeight - hoverHeightBounce)
             {
                 hoverForceApplied = raiseHoverForce;
             }
-            else if (hit.distance > hoverHeight - hoverHeightBounce)
+            else if (hit.distance > hoverHeight + hoverHeightBounce)
             {
                 hoverForceApplied = lowerHoverForce;
             }

@@ -26,6 +26,7 @@ public partial class Level : NetworkBehaviour
 
     private Terrain terrain;
     private GameObject playAreaTrigger;
+    private List<TerrainDeform> terrainDeforms;
 
     /// <summary>
     /// Only the lists are created here; terrainDeforms must exist before Awake so
@@ -163,6 +164,37 @@ public partial class Level : NetworkBehaviour
         public int startIndex;      // the first index of terrain deform entries
         public int numEntries;      // the number of terrain deform entries
         public int totalEntries;    // the total number of terrain deform entries
+        public TerrainDeform[] deforms;
+
+        // the work UNET's code generator would do
+        public override void Serialize(NetworkWriter writer)
+        {
+            writer.Write(connectionId);
+            writer.Write(startIndex);
+            writer.Write(numEntries);
+            writer.Write(totalEntries);
+            int count = deforms == null ? 0 : deforms.Length;
+            writer.WritePackedUInt32((uint)count);
+            for (int i = 0; i < count; ++i)
+            {
+                writer.Write(deforms[i]._position);
+                writer.Write(deforms[i]._radius);
+            }
+        }
+
+        public override void Deserialize(NetworkReader reader)
+        {
+            connectionId = reader.ReadInt32();
+            startIndex = reader.ReadInt32();
+            numEntries = reader.ReadInt32();
+            totalEntries = reader.ReadInt32();
+            deforms = new TerrainDeform[reader.ReadPackedUInt32()];
+            for (int i = 0; i < deforms.Length; ++i)
+            {
+                deforms[i]._position = reader.ReadVector3();
+                deforms[i]._radius = reader.ReadInt32();
+            }
+        }
     }
 
     // sent from the client asking the server to generate a terrain deform message for the given start index

@@ -13,6 +13,7 @@ public partial class ProjectileNT : NetworkBehaviour
 
     private Material projectileMaterialInstance;
     private int ownerPlayerId;
+    private Color color;
 
     private float tmp_hangTime;
 

@@ -4,6 +4,9 @@ public partial class TeamDeathMatch : GameMode
 {
 	public GameObject TDMHUDPrefab;
 
+	public Color team0Color;
+	public Color team1Color;
+
 	public int minScoreLimit;
 
 	public int maxScoreLimit;
@@ -19,6 +22,7 @@ public partial class TeamDeathMatch : GameMode
 	protected override void Init()
 	{
 		base.Init();
+		scoreLimit = minScoreLimit;
 		GameObject gameObject = Object.Instantiate(TDMHUDPrefab);
 		teamDeathMatchHUD = gameObject.GetComponent<HUDScreenTDM>();
 		HUDManager.instance.AddHUDScreen(teamDeathMatchHUD);

@@ -37,21 +37,20 @@ public class TerrainDeformer : MonoBehaviour
         int width = radius * 2;
         int depth = radius * 2;
 
-        // The clamps compare sample indices with the terrain's world size, not with the heightmap
-        // resolution.
+        // The clamps keep the sample indices within the heightmap.
         if (startX < 0)
             startX = 0;
-        if (startX >= terrain.terrainData.size.x)
-            startX = (int)terrain.terrainData.size.x - 1;
+        if (startX >= terrain.terrainData.heightmapWidth)
+            startX = terrain.terrainData.heightmapWidth - 1;
         if (startZ < 0)
             startZ = 0;
-        if (startZ >= terrain.terrainData.size.z)
-            startZ = (int)terrain.terrainData.size.z - 1;
+        if (startZ >= terrain.terrainData.heightmapHeight)
+            startZ = terrain.terrainData.heightmapHeight - 1;
 
-        if (startX + width >= terrain.terrainData.size.x)
-            width = (int)terrain.terrainData.size.x - startX;
-        if (startZ + depth >= terrain.terrainData.size.z)
-            depth = (int)terrain.terrainData.size.z - startZ;
+        if (startX + width >= terrain.terrainData.heightmapWidth)
+            width = terrain.terrainData.heightmapWidth - startX;
+        if (startZ + depth >= terrain.terrainData.heightmapHeight)
+            depth = terrain.terrainData.heightmapHeight - startZ;
 
         float[,] heights = terrain.terrainData.GetHeights(startX, startZ, width, depth);
         for (int w = 0; w < width; ++w)
