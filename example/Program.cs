@@ -126,14 +126,17 @@ public static class Scene
 
     static GameObject LevelPrefab(GameModeManager.GameModeType gameMode)
     {
-        // A bowl with ripples, 200 high at its centre, where the spawn points are.
+        // Ripples on a flat arena 204 high, rising to hills beyond 80 m from the centre.
         GameObject terrain = GameObject.CreatePrefab("Terrain");
         terrain.layer = LayerMask.NameToLayer("Terrain");
         TerrainData data = new TerrainData { heightmapResolution = 129, size = new Vector3(256, 600, 256) };
         float[,] heights = new float[129, 129];
         for (int z = 0; z < 129; z++)
             for (int x = 0; x < 129; x++)
-                heights[z, x] = (204f + 0.01f * ((x - 64) * (x - 64) + (z - 64) * (z - 64)) + 2f * Mathf.Sin(x * 0.4f) * Mathf.Cos(z * 0.3f)) / 600f;
+            {
+                float hill = Mathf.Max(0f, Mathf.Sqrt((x - 64) * (x - 64) + (z - 64) * (z - 64)) - 40f);
+                heights[z, x] = (204f + 0.05f * hill * hill + 0.3f * Mathf.Sin(x * 0.3f) * Mathf.Cos(z * 0.3f)) / 600f;
+            }
         data.SetHeights(0, 0, heights);
         terrain.AddComponent<Terrain>().terrainData = data;
 
@@ -194,7 +197,7 @@ public static class Scene
         }
         tank.turret = Part("Turret", tankObject.transform, new Vector3(0, 0.8f, 0));
         tank.barrel = Part("Barrel", tank.turret, new Vector3(0, 0.3f, 0.5f));
-        tank.barrel.localRotation = Quaternion.Euler(-8f, 0, 0);
+        tank.barrel.localRotation = Quaternion.Euler(-7f, 0, 0);
         tank.muzzle = Part("Muzzle", tank.barrel, new Vector3(0, 0, 2.5f));
         tank.cameraAnchor = new FollowCam.Anchor { position = Part("CameraPosition", tankObject.transform, new Vector3(0, 4, -10)), target = Part("CameraTarget", tankObject.transform, new Vector3(0, 1, 6)) };
         tank.projectilePrefab = ShellPrefab();
