@@ -50,8 +50,8 @@ public static class Program
     static void PrintHud()
     {
         Transform camera = Camera.main.transform;
-        Physics.Raycast(camera.position, -Vector3.up, out RaycastHit ground);
-        Console.WriteLine($"camera at {camera.position}, {ground.distance:F1} above the ground, looking along {camera.forward}");
+        string height = Physics.Raycast(camera.position, -Vector3.up, out RaycastHit ground) ? $", {ground.distance:F1} above the ground" : "";
+        Console.WriteLine($"camera at {camera.position}{height}, looking along {camera.forward}");
         foreach (Text text in HUDManager.instance.GetComponentsInChildren<Text>())
             if (text.text != string.Empty)
                 Console.WriteLine(text.text.TrimEnd('\n'));
