@@ -74,22 +74,29 @@ public static class Scene
         GameObject deathMatch = GameObject.CreatePrefab("DeathMatch");
         DeathMatch dm = deathMatch.AddComponent<DeathMatch>();
         dm.gameModeType = GameModeManager.GameModeType.GAMEMODE_DEATHMATCH;
-        dm.DeathMatchHUDPrefab = HudPrefab<HUDScreenDeathMatch>("DeathMatchHUD", "Rank", "Score");
+        HUDScreenDeathMatch dmHud = Screen<HUDScreenDeathMatch>("DeathMatchHUD");
+        dmHud.rankText = AddText("Rank", dmHud.transform);
+        dmHud.scoreText = AddText("Score", dmHud.transform);
+        dm.DeathMatchHUDPrefab = dmHud.gameObject;
         dm.minScoreLimit = 3;
         GameObject teamDeathMatchPrefab = GameObject.CreatePrefab("TeamDeathMatch");
         TeamDeathMatch tdm = teamDeathMatchPrefab.AddComponent<TeamDeathMatch>();
         tdm.gameModeType = GameModeManager.GameModeType.GAMEMODE_TEAMDEATHMATCH;
-        tdm.TDMHUDPrefab = HudPrefab<HUDScreenTDM>("TDMHUD", "Team0Score", "Team1Score");
+        HUDScreenTDM tdmHud = Screen<HUDScreenTDM>("TDMHUD");
+        tdmHud.team0ScoreText = AddText("Team0Score", tdmHud.transform);
+        tdmHud.team1ScoreText = AddText("Team1Score", tdmHud.transform);
+        tdm.TDMHUDPrefab = tdmHud.gameObject;
         tdm.minScoreLimit = 3;
         tdm.team0Color = Color.red;
         tdm.team1Color = Color.blue;
-        GameObject commonHud = HudPrefab<HUDScreenCommon>("CommonHUD", "RoundTime", "EndGamePanel");
-        HUDScreenCommon common = commonHud.GetComponent<HUDScreenCommon>();
+        HUDScreenCommon common = Screen<HUDScreenCommon>("CommonHUD");
+        common.roundTimeText = AddText("RoundTime", common.transform);
+        common.endGamePanel = GameObject.CreatePrefab("EndGamePanel", common.transform);
         common.statsText = AddText("Stats", common.endGamePanel.transform);
         common.endGamePanel.SetActive(false);
         foreach (GameMode mode in new GameMode[] { dm, tdm })
         {
-            mode.CommonHUDPrefab = commonHud;
+            mode.CommonHUDPrefab = common.gameObject;
             mode.minRoundTime = 45f;
             mode.minRoundStartDelay = 3f;
             mode.minSpawnDelay = 3f;
@@ -108,19 +115,7 @@ public static class Scene
         network.AddComponent<ApplicationManager>();
     }
 
-    // A screen with its script and a Text for each named field; "EndGamePanel" is an empty child.
-    static GameObject HudPrefab<T>(string name, params string[] fields) where T : MonoBehaviour
-    {
-        GameObject hud = GameObject.CreatePrefab(name);
-        T screen = hud.AddComponent<T>();
-        foreach (string field in fields)
-        {
-            string fieldName = char.ToLower(field[0]) + field.Substring(1) + (field == "EndGamePanel" ? "" : "Text");
-            object value = field == "EndGamePanel" ? GameObject.CreatePrefab(field, hud.transform) : AddText(field, hud.transform);
-            typeof(T).GetField(fieldName).SetValue(screen, value);
-        }
-        return hud;
-    }
+    static T Screen<T>(string name) where T : MonoBehaviour => GameObject.CreatePrefab(name).AddComponent<T>();
 
     static Text AddText(string name, Transform parent) => GameObject.CreatePrefab(name, parent).AddComponent<Text>();
 
