@@ -75,13 +75,15 @@ public partial class ProjectileNT : NetworkBehaviour
         if (!isServer)
             return;
 
-        // This needs the owner's tank to still exist; GetTankByPlayerId must return one for the
-        // log distance.
+        // The log distance is from the owner's tank, which is gone once its player has left.
         Tank tank = GameManager.instance.GetTankByPlayerId(ownerPlayerId);
 
-        float dist = Vector3.Distance(tank.transform.position, transform.position);
+        if (tank != null)
+        {
+            float dist = Vector3.Distance(tank.transform.position, transform.position);
 
-        Debug.Log("Projectile dist " + dist + " time " + tmp_hangTime);
+            Debug.Log("Projectile dist " + dist + " time " + tmp_hangTime);
+        }
 
         if (collision.gameObject.layer == LayerMask.NameToLayer("Terrain"))
         {

@@ -27,10 +27,10 @@ public class TerrainDeformer : MonoBehaviour
 
     public void Deform(Vector3 position, int radius, float depthMultiplier)
     {
-        // This scales world units to heightmap samples. For example, a heightmap 513 samples wide
-        // over a terrain 1000 wide gives 0.513 samples per unit.
+        // This scales world units from the terrain's corner to heightmap samples. For example, a
+        // heightmap 513 samples wide over a terrain 1000 wide gives 0.513 samples per unit.
         Vector2 pixelCorrect = new Vector2(terrain.terrainData.heightmapWidth / terrain.terrainData.size.x, terrain.terrainData.heightmapHeight / terrain.terrainData.size.z);
-        Vector2 pos = new Vector2(position.x * pixelCorrect.x, position.z * pixelCorrect.y);
+        Vector2 pos = new Vector2((position.x - transform.position.x) * pixelCorrect.x, (position.z - transform.position.z) * pixelCorrect.y);
 
         int startX = (int)pos.x - radius;
         int startZ = (int)pos.y - radius;

@@ -263,6 +263,11 @@ public class ShellTests : SceneTest
         Assert.True(Dead(other) && !Dead(own));
         Shoot(1, new Vector3(60, 695, 60), 50f);
         Assert.Empty(Object.FindObjectsOfType<ProjectileNT>());
+        Object.Destroy(other.gameObject);
+        ground = terrain.SampleHeight(middle);
+        Shoot(2, middle + Vector3.up * (ground + 2f), -10f);
+        Assert.True(terrain.SampleHeight(middle) < ground);
+        Assert.Empty(Object.FindObjectsOfType<ProjectileNT>());
     }
 }
 

@@ -63,6 +63,10 @@ public class PartTests : IDisposable
         data = Terrain(65, 16, out deformer);
         deformer.Deform(new Vector3(15, 0, 15), 4, 1);
         Assert.True(H(data, 62, 62) < 1.24f);
+        data = Terrain(17, 17, out deformer);
+        deformer.transform.position = new Vector3(100, 0, 100);
+        deformer.Deform(new Vector3(108, 0, 108), 3, 1);
+        Assert.Equal(0.16f - 0.3f, H(data, 8, 8), 4);
     }
 
     [Fact]
