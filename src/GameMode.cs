@@ -265,7 +265,7 @@ public class GameMode : NetworkBehaviour
 		return -1;
 	}
 
-	public virtual Color GetColorForGroup(int groupdId)
+	public virtual Color GetColorForGroup(int groupId)
 	{
 		return Color.black;
 	}

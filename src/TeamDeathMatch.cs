@@ -48,13 +48,13 @@ public partial class TeamDeathMatch : GameMode
 		{
 			return;
 		}
-		TDMPlayer tDMPlayer = (TDMPlayer)FindPlayerById(playerId);
-		if (tDMPlayer != null)
+		TDMPlayer tdmPlayer = (TDMPlayer)FindPlayerById(playerId);
+		if (tdmPlayer != null)
 		{
-			tDMPlayer.deaths++;
+			tdmPlayer.deaths++;
 			if (killedByPlayerId == playerId)
 			{
-				tDMPlayer.score--;
+				tdmPlayer.score--;
 			}
 			else
 			{
@@ -83,7 +83,7 @@ public partial class TeamDeathMatch : GameMode
 			}
 			// The victim is the one checked for a team switch, so players only change team when
 			// they die.
-			BalanceTeams(tDMPlayer);
+			BalanceTeams(tdmPlayer);
 			UpdateRanks();
 		}
 		else
@@ -103,15 +103,15 @@ public partial class TeamDeathMatch : GameMode
 		team1Score = 0;
 		for (int i = 0; i < playerList.Count; i++)
 		{
-			TDMPlayer tDMPlayer = (TDMPlayer)playerList[i];
+			TDMPlayer tdmPlayer = (TDMPlayer)playerList[i];
 			// Reset to -1 so BalanceTeams assigns everyone again. Players later in the list still
 			// hold -1 and are not counted, so teams fill up in list order.
-			tDMPlayer.team = -1;
-			tDMPlayer.score = 0;
-			tDMPlayer.rank = 0;
-			tDMPlayer.kills = 0;
-			tDMPlayer.deaths = 0;
-			BalanceTeams(tDMPlayer);
+			tdmPlayer.team = -1;
+			tdmPlayer.score = 0;
+			tdmPlayer.rank = 0;
+			tdmPlayer.kills = 0;
+			tdmPlayer.deaths = 0;
+			BalanceTeams(tdmPlayer);
 		}
 		UpdateRanks();
 	}
@@ -121,14 +121,14 @@ public partial class TeamDeathMatch : GameMode
 		base.PlayerJoined(playerId, name);
 		if (base.isServer)
 		{
-			TDMPlayer tDMPlayer = (TDMPlayer)FindPlayerById(playerId);
+			TDMPlayer tdmPlayer = (TDMPlayer)FindPlayerById(playerId);
 			// Team reset before balancing, so a new player always joins the smaller team.
-			tDMPlayer.team = -1;
-			tDMPlayer.score = 0;
-			tDMPlayer.rank = 0;
-			tDMPlayer.kills = 0;
-			tDMPlayer.deaths = 0;
-			BalanceTeams(tDMPlayer);
+			tdmPlayer.team = -1;
+			tdmPlayer.score = 0;
+			tdmPlayer.rank = 0;
+			tdmPlayer.kills = 0;
+			tdmPlayer.deaths = 0;
+			BalanceTeams(tdmPlayer);
 			UpdateRanks();
 		}
 	}
@@ -161,14 +161,14 @@ public partial class TeamDeathMatch : GameMode
 		int team1Count = 0;
 		for (int i = 0; i < playerList.Count; i++)
 		{
-			TDMPlayer tDMPlayer = (TDMPlayer)playerList[i];
-			if (tDMPlayer != spawningPlayer)
+			TDMPlayer tdmPlayer = (TDMPlayer)playerList[i];
+			if (tdmPlayer != spawningPlayer)
 			{
-				if (tDMPlayer.team == 0)
+				if (tdmPlayer.team == 0)
 				{
 					team0Count++;
 				}
-				else if (tDMPlayer.team == 1)
+				else if (tdmPlayer.team == 1)
 				{
 					team1Count++;
 				}
@@ -204,8 +204,8 @@ public partial class TeamDeathMatch : GameMode
 	{
 		for (int i = 0; i < playerList.Count; i++)
 		{
-			TDMPlayer tDMPlayer = (TDMPlayer)playerList[i];
-			tDMPlayer.rank = 0;
+			TDMPlayer tdmPlayer = (TDMPlayer)playerList[i];
+			tdmPlayer.rank = 0;
 		}
 		int nextRank = 1;
 		for (int j = 0; j < playerList.Count; j++)
@@ -233,10 +233,10 @@ public partial class TeamDeathMatch : GameMode
 		{
 			for (int j = 0; j < playerList.Count; j++)
 			{
-				TDMPlayer tDMPlayer = (TDMPlayer)playerList[j];
-				if (tDMPlayer.rank == i + 1)
+				TDMPlayer tdmPlayer = (TDMPlayer)playerList[j];
+				if (tdmPlayer.rank == i + 1)
 				{
-					text = text + (i + 1) + " Player" + tDMPlayer.playerId + " " + tDMPlayer.score + " (" + tDMPlayer.kills + " kills, " + tDMPlayer.deaths + " deaths)\n";
+					text = text + (i + 1) + " Player" + tdmPlayer.playerId + " " + tdmPlayer.score + " (" + tdmPlayer.kills + " kills, " + tdmPlayer.deaths + " deaths)\n";
 					break;
 				}
 			}
@@ -247,26 +247,26 @@ public partial class TeamDeathMatch : GameMode
 	public override int GetGroupIdForPlayer(int playerId)
 	{
 		// Unknown players get -1, the same value the base class uses for "no group".
-		TDMPlayer tDMPlayer = (TDMPlayer)FindPlayerById(playerId);
-		if (tDMPlayer != null)
+		TDMPlayer tdmPlayer = (TDMPlayer)FindPlayerById(playerId);
+		if (tdmPlayer != null)
 		{
-			return tDMPlayer.team;
+			return tdmPlayer.team;
 		}
 		return -1;
 	}
 
-	public override Color GetColorForGroup(int groupdId)
+	public override Color GetColorForGroup(int groupId)
 	{
-		if (groupdId == 0)
+		if (groupId == 0)
 		{
 			return team0Color;
 		}
-		if (groupdId == 1)
+		if (groupId == 1)
 		{
 			return team1Color;
 		}
 		// Ids other than 0 and 1 get the base colour.
-		return base.GetColorForGroup(groupdId);
+		return base.GetColorForGroup(groupId);
 	}
 
 	public override bool OnSerialize(UnityEngine.Networking.NetworkWriter writer, bool forceAll)
