@@ -41,7 +41,7 @@ public class DeathMatch : GameMode
 	public override void TankKilled(int playerId, int killedByPlayerId)
 	{
 		base.TankKilled(playerId, killedByPlayerId);
-		if (!base.isServer)
+		if (!isServer)
 		{
 			return;
 		}
@@ -82,7 +82,7 @@ public class DeathMatch : GameMode
 	public override void StartGame()
 	{
 		base.StartGame();
-		if (!base.isServer)
+		if (!isServer)
 		{
 			return;
 		}
@@ -100,7 +100,7 @@ public class DeathMatch : GameMode
 	public override void PlayerJoined(int playerId, string name)
 	{
 		base.PlayerJoined(playerId, name);
-		if (base.isServer)
+		if (isServer)
 		{
 			// The base call has already added this player to the list on the server, so this
 			// lookup is expected to succeed.

@@ -83,7 +83,7 @@ public class GameMode : NetworkBehaviour
 
 	public virtual void StartGame()
 	{
-		if (base.isServer)
+		if (isServer)
 		{
 			// One extra because StartNextRound decrements before it checks. With numRounds = 3 the
 			// counter starts at 4, three calls start rounds, and the fourth call reaches 0 and
@@ -97,7 +97,7 @@ public class GameMode : NetworkBehaviour
 
 	protected void StartNextRound()
 	{
-		if (!base.isServer)
+		if (!isServer)
 		{
 			return;
 		}
@@ -124,7 +124,7 @@ public class GameMode : NetworkBehaviour
 
 	protected void EndGame()
 	{
-		if (base.isServer)
+		if (isServer)
 		{
 			gameRunning = false;
 			RpcEndGame();
@@ -154,7 +154,7 @@ public class GameMode : NetworkBehaviour
 
 	protected virtual void GameModeUpdate()
 	{
-		if (base.isServer && gameStarted)
+		if (isServer && gameStarted)
 		{
 			if (gameRunning)
 			{
@@ -190,7 +190,7 @@ public class GameMode : NetworkBehaviour
 
 	public virtual void PlayerJoined(int playerId, string name)
 	{
-		if (!base.isServer)
+		if (!isServer)
 		{
 			return;
 		}
@@ -223,7 +223,7 @@ public class GameMode : NetworkBehaviour
 
 	public virtual void PlayerLeft(int playerId)
 	{
-		if (base.isServer)
+		if (isServer)
 		{
 			GameModePlayer gameModePlayer = FindPlayerById(playerId);
 			if (gameModePlayer != null)

@@ -44,7 +44,7 @@ public partial class TeamDeathMatch : GameMode
 	public override void TankKilled(int playerId, int killedByPlayerId)
 	{
 		base.TankKilled(playerId, killedByPlayerId);
-		if (!base.isServer)
+		if (!isServer)
 		{
 			return;
 		}
@@ -95,7 +95,7 @@ public partial class TeamDeathMatch : GameMode
 	public override void StartGame()
 	{
 		base.StartGame();
-		if (!base.isServer)
+		if (!isServer)
 		{
 			return;
 		}
@@ -119,7 +119,7 @@ public partial class TeamDeathMatch : GameMode
 	public override void PlayerJoined(int playerId, string name)
 	{
 		base.PlayerJoined(playerId, name);
-		if (base.isServer)
+		if (isServer)
 		{
 			TDMPlayer tdmPlayer = (TDMPlayer)FindPlayerById(playerId);
 			// Team reset before balancing, so a new player always joins the smaller team.
