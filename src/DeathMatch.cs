@@ -20,8 +20,7 @@ public class DeathMatch : GameMode
 	{
 		base.Init();
 		scoreLimit = minScoreLimit;
-		GameObject gameObject = Object.Instantiate(DeathMatchHUDPrefab);
-		deathMatchHUD = gameObject.GetComponent<HUDScreenDeathMatch>();
+		deathMatchHUD = Instantiate(DeathMatchHUDPrefab).GetComponent<HUDScreenDeathMatch>();
 		HUDManager.instance.AddHUDScreen(deathMatchHUD);
 	}
 
@@ -30,7 +29,7 @@ public class DeathMatch : GameMode
 		base.Deinit();
 		if (deathMatchHUD != null)
 		{
-			Object.Destroy(deathMatchHUD.gameObject);
+			Destroy(deathMatchHUD.gameObject);
 		}
 	}
 

@@ -68,8 +68,7 @@ public class GameMode : NetworkBehaviour
 		roundStartDelay = minRoundStartDelay;
 		spawnDelay = minSpawnDelay;
 		numRounds = minNumRounds;
-		GameObject gameObject = Object.Instantiate(CommonHUDPrefab);
-		commonHUD = gameObject.GetComponent<HUDScreenCommon>();
+		commonHUD = Instantiate(CommonHUDPrefab).GetComponent<HUDScreenCommon>();
 		HUDManager.instance.AddHUDScreen(commonHUD);
 	}
 
@@ -77,7 +76,7 @@ public class GameMode : NetworkBehaviour
 	{
 		if (commonHUD != null)
 		{
-			Object.Destroy(commonHUD.gameObject);
+			Destroy(commonHUD.gameObject);
 		}
 	}
 

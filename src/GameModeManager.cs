@@ -31,7 +31,7 @@ public class GameModeManager : MonoBehaviour
 	private void Awake()
 	{
 		instance = this;
-		Object.DontDestroyOnLoad(instance);
+		DontDestroyOnLoad(instance);
 	}
 
 	/// <summary>
@@ -44,8 +44,7 @@ public class GameModeManager : MonoBehaviour
 		{
 			if (gameModePrefabs[i].type == type)
 			{
-				GameObject obj = Object.Instantiate(gameModePrefabs[i].prefab);
-				return obj;
+				return Instantiate(gameModePrefabs[i].prefab);
 			}
 		}
 		Debug.LogError("GameModeManager:CreateGameMode error game mode prefab not found for " + type);

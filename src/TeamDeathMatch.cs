@@ -23,8 +23,7 @@ public partial class TeamDeathMatch : GameMode
 	{
 		base.Init();
 		scoreLimit = minScoreLimit;
-		GameObject gameObject = Object.Instantiate(TDMHUDPrefab);
-		teamDeathMatchHUD = gameObject.GetComponent<HUDScreenTDM>();
+		teamDeathMatchHUD = Instantiate(TDMHUDPrefab).GetComponent<HUDScreenTDM>();
 		HUDManager.instance.AddHUDScreen(teamDeathMatchHUD);
 	}
 
@@ -33,7 +32,7 @@ public partial class TeamDeathMatch : GameMode
 		base.Deinit();
 		if (teamDeathMatchHUD != null)
 		{
-			Object.Destroy(teamDeathMatchHUD.gameObject);
+			Destroy(teamDeathMatchHUD.gameObject);
 		}
 	}
 
