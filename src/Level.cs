@@ -116,7 +116,7 @@ public partial class Level : NetworkBehaviour
     /// </summary>
     private void LoadTerrain()
     {
-        GameObject terrainObject = (GameObject)Instantiate(terrainPrefab, Vector3.zero, Quaternion.identity);
+        GameObject terrainObject = Instantiate(terrainPrefab, Vector3.zero, Quaternion.identity);
         terrain = terrainObject.GetComponent<Terrain>();
 
         terrainDeformer = terrain.gameObject.AddComponent<TerrainDeformer>();
@@ -127,7 +127,7 @@ public partial class Level : NetworkBehaviour
             terrainDeformer.GrowTerrain(BASE_TERRAIN_HEIGHT, 2.0f);
 
         // create the play area trigger with the same scale as the terrain
-        playAreaTrigger = (GameObject)Instantiate(playAreaTriggerPrefab, Vector3.zero, Quaternion.identity);
+        playAreaTrigger = Instantiate(playAreaTriggerPrefab, Vector3.zero, Quaternion.identity);
         // The trigger is centred on the terrain in x and z. Its y is lifted by the terrain height
         // minus the base height. For example, a terrain 600 high gives a y of 400.
         playAreaTrigger.transform.localPosition = new Vector3(terrain.terrainData.size.x * 0.5f, terrain.terrainData.size.y - BASE_TERRAIN_HEIGHT, terrain.terrainData.size.z * 0.5f);

@@ -57,7 +57,7 @@ public partial class ProjectileNT : NetworkBehaviour
 
     private void Explode(bool hitTerrain)
     {
-        GameObject explosionObject = (GameObject)Instantiate(explosionPrefab, transform.position, Quaternion.identity);
+        GameObject explosionObject = Instantiate(explosionPrefab, transform.position, Quaternion.identity);
         ProjectileExplosion explosion = explosionObject.GetComponent<ProjectileExplosion>();
 
         NetworkServer.Spawn(explosionObject);
