@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Networking;
 
 /// <summary>
 /// Free-for-all mode. The server owns all scoring, and clients receive it through OnSerialize. Each
@@ -181,14 +182,14 @@ public class DeathMatch : GameMode
 		return text;
 	}
 
-	public override bool OnSerialize(UnityEngine.Networking.NetworkWriter writer, bool forceAll)
+	public override bool OnSerialize(NetworkWriter writer, bool forceAll)
 	{
 		// Written before the base fields, so OnDeserialize must read it first.
 		writer.WritePackedUInt32((uint)scoreLimit);
 		return base.OnSerialize(writer, forceAll);
 	}
 
-	public override void OnDeserialize(UnityEngine.Networking.NetworkReader reader, bool initialState)
+	public override void OnDeserialize(NetworkReader reader, bool initialState)
 	{
 		scoreLimit = (int)reader.ReadPackedUInt32();
 		base.OnDeserialize(reader, initialState);
@@ -204,7 +205,7 @@ public class DeathMatch : GameMode
 
 		public int rank;
 
-		public override void Serialize(UnityEngine.Networking.NetworkWriter writer)
+		public override void Serialize(NetworkWriter writer)
 		{
 			// Score is written as a signed Int32 because self-kills can push it below zero. Rank
 			// is never negative, so it can be packed unsigned.
@@ -215,7 +216,7 @@ public class DeathMatch : GameMode
 			base.Serialize(writer);
 		}
 
-		public override void Deserialize(UnityEngine.Networking.NetworkReader reader)
+		public override void Deserialize(NetworkReader reader)
 		{
 			score = reader.ReadInt32();
 			kills = reader.ReadInt32();

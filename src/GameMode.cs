@@ -273,7 +273,7 @@ public class GameMode : NetworkBehaviour
 	/// The field order here must match OnDeserialize exactly, and subclasses write their own fields
 	/// before calling this.
 	/// </summary>
-	public override bool OnSerialize(UnityEngine.Networking.NetworkWriter writer, bool forceAll)
+	public override bool OnSerialize(NetworkWriter writer, bool forceAll)
 	{
 		writer.Write(roundTimer);
 		writer.Write(roundStartTimer);
@@ -287,7 +287,7 @@ public class GameMode : NetworkBehaviour
 		return true;
 	}
 
-	public override void OnDeserialize(UnityEngine.Networking.NetworkReader reader, bool initialState)
+	public override void OnDeserialize(NetworkReader reader, bool initialState)
 	{
 		roundTimer = reader.ReadSingle();
 		roundStartTimer = reader.ReadSingle();

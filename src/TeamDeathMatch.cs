@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Networking;
 
 public partial class TeamDeathMatch : GameMode
 {
@@ -268,7 +269,7 @@ public partial class TeamDeathMatch : GameMode
 		return base.GetColorForGroup(groupId);
 	}
 
-	public override bool OnSerialize(UnityEngine.Networking.NetworkWriter writer, bool forceAll)
+	public override bool OnSerialize(NetworkWriter writer, bool forceAll)
 	{
 		// Team scores only ever increase from zero, so they can be packed unsigned. Read order
 		// must match OnDeserialize.
@@ -278,7 +279,7 @@ public partial class TeamDeathMatch : GameMode
 		return base.OnSerialize(writer, forceAll);
 	}
 
-	public override void OnDeserialize(UnityEngine.Networking.NetworkReader reader, bool initialState)
+	public override void OnDeserialize(NetworkReader reader, bool initialState)
 	{
 		scoreLimit = (int)reader.ReadPackedUInt32();
 		team0Score = (int)reader.ReadPackedUInt32();
@@ -298,7 +299,7 @@ public partial class TeamDeathMatch : GameMode
 
 		public int rank;
 
-		public override void Serialize(UnityEngine.Networking.NetworkWriter writer)
+		public override void Serialize(NetworkWriter writer)
 		{
 			// Team is written as a signed Int32 because -1 marks an unassigned player. Score can
 			// also go negative.
@@ -310,7 +311,7 @@ public partial class TeamDeathMatch : GameMode
 			base.Serialize(writer);
 		}
 
-		public override void Deserialize(UnityEngine.Networking.NetworkReader reader)
+		public override void Deserialize(NetworkReader reader)
 		{
 			team = reader.ReadInt32();
 			score = reader.ReadInt32();
