@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 
-public partial class Level : NetworkBehaviour
+public class Level : NetworkBehaviour
 {
     // the default height of the terrain, used when deforming terrain
     private const float BASE_TERRAIN_HEIGHT = 200.0f;
@@ -158,7 +158,7 @@ public partial class Level : NetworkBehaviour
     // the message type used to request and transfer terrain deforms
     const short TerrainDeformMsgType = 48;
 
-    private partial class TerrainDeformMessage : MessageBase
+    private class TerrainDeformMessage : MessageBase
     {
         public int connectionId;    // the destination connection id, only used by server messages
         public int startIndex;      // the first index of terrain deform entries

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine.Networking;
 
 [RequireComponent(typeof(Rigidbody))]
-public partial class ProjectileNT : NetworkBehaviour
+public class ProjectileNT : NetworkBehaviour
 {
     public Material projectileMaterial;
     public GameObject explosionPrefab;

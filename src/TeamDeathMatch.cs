@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Networking;
 
-public partial class TeamDeathMatch : GameMode
+public class TeamDeathMatch : GameMode
 {
 	public GameObject TDMHUDPrefab;
 
